@@ -666,7 +666,9 @@ namespace AnimeLook
             var up = g.Up;
             int mask = cam.cullingMask;
             bool clouds = g.Crew == null && (Anime.FlamesOn == null || Anime.FlamesOn.Value) && TestParticles > 0;
-            drawnGroups++;
+            // Every flight camera draws each group; only the first one's drawing is counted.
+            bool counted = g.Crew != null || cam == FlightCamera.fetch.cameras[0];
+            if (counted) drawnGroups++;
             for (int i = 0; i < g.Pieces.Count; i++)
             {
                 var p = g.Pieces[i];
@@ -770,7 +772,7 @@ namespace AnimeLook
                     r.forceRenderingOff = true;
                     hidden.Add(new Hidden { Renderer = r, Forced = true });
                 }
-                drawnPieces++;
+                if (counted) drawnPieces++;
             }
             // These feed the next Frame: the near limit, the reach distance and the height above
             // ground.
