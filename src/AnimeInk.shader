@@ -73,18 +73,23 @@ Shader "AnimeLook/Ink"
                 float fold = _AnimeInk.z, reach = _AnimeInk.w, from = _AnimeMore.z * reach;
 
                 // The grain smoothed into patches: samples on a ring of the patch's radius count
-                // as they match in colour (by Grain) and lie on the same surface.
+                // as they match in colour (by Grain) and lie on the middle's surface, where its
+                // slope says, so that no patch crosses a line.
                 if (_AnimeHow.z > 0)
                 {
+                    float2 slope = 0.5 * float2(
+                        Depth(i.uv + float2(texel.x, 0)) - Depth(i.uv - float2(texel.x, 0)),
+                        Depth(i.uv + float2(0, texel.y)) - Depth(i.uv - float2(0, texel.y)));
                     float3 sum = colour;
                     float weight = 1;
                     for (int k = 0; k < 8; k++)
                     {
-                        float angle = k * 0.785398;
-                        float2 at = i.uv + float2(cos(angle), sin(angle)) * _AnimeHow.z * texel;
+                        float2 offset = float2(cos(k * 0.785398), sin(k * 0.785398)) * _AnimeHow.z;
+                        float2 at = i.uv + offset * texel;
                         float3 c = tex2D(_AnimeScene, at).rgb;
                         float3 d = c - colour;
-                        float w = exp(-_AnimeHow.y * dot(d, d)) * (abs(Depth(at) - middle) / middle < fold ? 1 : 0);
+                        float off = abs(Depth(at) - middle - dot(slope, offset)) / middle;
+                        float w = exp(-_AnimeHow.y * dot(d, d)) * (off < fold * _AnimeHow.z ? 1 : 0);
                         sum += c * w;
                         weight += w;
                     }

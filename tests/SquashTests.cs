@@ -148,12 +148,17 @@ namespace AnimeLook.Tests
             Frames(8);
             Assert.Equal(AnimatorCullingMode.AlwaysAnimate, animator.cullingMode);
             // Squashed about the craft's middle, not its own: 3 m out is drawn 0.6 m out.
-            var drawn = Solid(Main).Single(d => d.Points.All(p => p.x > 1.1f));
-            Assert.Equal(0.6f, drawn.Points.Average(p => p.z), 3);
-            Assert.Equal(0.08f, Main.DepthOf(drawn.Points), 3);
+            Assert.Equal(0.6f, Bill().Points.Average(p => p.z), 3);
+            Assert.Equal(0.08f, Main.DepthOf(Bill().Points), 3);
+            // Never flatter than the craft: as the craft eases back to its depth, so does he.
+            ship.vesselModules.OfType<AtmoFxModule>().Single().lastStrength = 0.5f;
+            Frames(15);
+            Assert.Equal(0.4f, Main.DepthOf(Bill().Points), 3);
             Row<Toggle>("on").Value = false;
             Frames(4);
             Assert.Equal(AnimatorCullingMode.CullUpdateTransforms, animator.cullingMode);
+
+            Drawn Bill() => Solid(Main).Single(d => d.Points.All(p => p.x > 1.1f));
         }
 
         [Fact]

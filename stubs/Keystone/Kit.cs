@@ -74,7 +74,7 @@ namespace Keystone
 
         // The page as the kit shows it: a line a row, detailed rows marked with a star.
         public override string ToString() =>
-            Name + " " + Version + "\n" + string.Join("\n", Rows.Select(r => (r.Detailed ? " * " : "   ") + r))
+            Name + " " + Version + "\n" + Description + "\n" + string.Join("\n", Rows.Select(r => (r.Detailed ? " * " : "   ") + r))
             + "\n   status: " + (Status?.Invoke() ?? "").Replace("\n", "\n           ");
     }
 

@@ -93,12 +93,11 @@ namespace UnityEngine
         }
     }
 
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemRenderMode { Billboard, Mesh, None }
+    public enum ParticleSystemSimulationSpace { Local, World }
 
     public abstract class Renderer : Component
     {
-        bool hasBlock;
         public bool enabled = true, forceRenderingOff, receiveShadows = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
@@ -109,8 +108,8 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         public void GetSharedMaterials(List<Material> into) { into.Clear(); into.AddRange(sharedMaterials); }
-        public bool HasPropertyBlock() => hasBlock;
-        public void SetPropertyBlock(MaterialPropertyBlock block) { hasBlock = block != null; }
+        // No renderer here is given a property block of its own.
+        public bool HasPropertyBlock() => false;
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
 
         // Where the renderer's points are in the world as it would be drawn now.
@@ -192,7 +191,6 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         internal Vector3[] points = new Vector3[0];
-        int[] triangleList = new int[0];
 
         public Bounds bounds;
         public int subMeshCount;
@@ -207,11 +205,8 @@ namespace UnityEngine
             set { points = (Vector3[])value.Clone(); RecalculateBounds(); }
         }
 
-        public int[] triangles
-        {
-            get => (int[])triangleList.Clone();
-            set { triangleList = (int[])value.Clone(); subMeshCount = 1; }
-        }
+        // Nothing is rendered, so only the one submesh they make is kept.
+        public int[] triangles { set => subMeshCount = 1; }
 
         public void SetVertices(Vector3[] from, int start, int length) { vertices = from.Skip(start).Take(length).ToArray(); }
         public void SetVertices(List<Vector3> from) { vertices = from.ToArray(); }
@@ -229,11 +224,7 @@ namespace UnityEngine
             bounds = new Bounds((low + high) * 0.5f, high - low);
         }
 
-        internal override void Cloned()
-        {
-            points = (Vector3[])points.Clone();
-            triangleList = (int[])triangleList.Clone();
-        }
+        internal override void Cloned() { points = (Vector3[])points.Clone(); }
     }
 
     public sealed class MaterialPropertyBlock { }
@@ -269,7 +260,6 @@ namespace UnityEngine
         }
 
         public static void SetGlobalTexture(int id, Texture texture) => globals[id] = texture;
-        public static Texture GetGlobalTexture(int id) => globals.TryGetValue(id, out var t) ? t : null;
     }
 
     // An asset bundle is made by the engine's editor, which is not here. The stand-in reads a
@@ -298,9 +288,9 @@ namespace UnityEngine
 
     public class Texture : Object { }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum RenderTextureFormat { ARGB32, Depth, DefaultHDR, RFloat }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum FilterMode { Point }
+    public enum RenderTextureFormat { ARGB32, DefaultHDR, RFloat }
+    public enum RenderTextureReadWrite { Default, Linear }
 
     public sealed class RenderTexture : Texture
     {
@@ -342,10 +332,10 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly }
     public enum LightProbeUsage { Off, BlendProbes }
-    public enum GraphicsDeviceType { Direct3D11, OpenGLCore, Metal, Vulkan }
-    public enum CameraEvent { BeforeForwardOpaque, AfterForwardOpaque }
+    public enum GraphicsDeviceType { Direct3D11, OpenGLCore }
+    public enum CameraEvent { AfterForwardOpaque }
     public enum BuiltinRenderTextureType { CameraTarget, Depth }
 
     public struct RenderTargetIdentifier

@@ -80,13 +80,6 @@ namespace UnityEngine
             return dot > 0.999999f ? 0f : (float)(Math.Acos(dot) * 2 * 180 / Math.PI);
         }
 
-        public static Quaternion AngleAxis(float degrees, Vector3 axis)
-        {
-            float half = degrees * (float)Math.PI / 360f, sin = (float)Math.Sin(half);
-            var n = axis.normalized;
-            return new Quaternion(n.x * sin, n.y * sin, n.z * sin, (float)Math.Cos(half));
-        }
-
         // The rotation whose z axis is forward and whose y axis leans toward up.
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {

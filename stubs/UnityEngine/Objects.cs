@@ -57,7 +57,6 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        bool active = true;
         public int layer;
 
         public GameObject(string name = "New Game Object")
@@ -69,10 +68,7 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf => active;
-        public bool activeInHierarchy => active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-
-        public void SetActive(bool value) { active = value; }
+        public bool activeInHierarchy => transform.parent is null || transform.parent.gameObject.activeInHierarchy;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -220,7 +216,7 @@ namespace UnityEngine
         }
     }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms }
 
     public sealed class Animator : Behaviour
     {
