@@ -156,7 +156,7 @@ public sealed class CameraManager : MonoBehaviour
     public void SetCameraMode(CameraMode mode)
     {
         currentCameraMode = mode;
-        var inside = UnityEngine.Object.FindObjectsOfType<Camera>(true).FirstOrDefault(c => c.name == "InternalCamera");
+        var inside = UnityEngine.Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.name == "InternalCamera");
         if (inside != null) inside.enabled = mode == CameraMode.IVA || mode == CameraMode.Internal;
     }
 }

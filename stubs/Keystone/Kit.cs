@@ -138,7 +138,7 @@ namespace Keystone
     public static class Names
     {
         public static Camera CameraNamed(string name, bool includeInactive) =>
-            UnityEngine.Object.FindObjectsOfType<Camera>(includeInactive).FirstOrDefault(c => c.name == name);
+            UnityEngine.Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.name == name);
 
         public static bool Is(Camera cam, string name) => cam != null && cam.name == name;
     }

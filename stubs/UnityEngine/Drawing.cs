@@ -245,7 +245,6 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
-        static readonly Dictionary<int, Texture> globals = new Dictionary<int, Texture>();
 
         Shader(string name) { this.name = name; }
 
@@ -259,7 +258,8 @@ namespace UnityEngine
             return id;
         }
 
-        public static void SetGlobalTexture(int id, Texture texture) => globals[id] = texture;
+        // Nothing is rendered, so no shader reads it.
+        public static void SetGlobalTexture(int id, Texture texture) { }
     }
 
     // An asset bundle is made by the engine's editor, which is not here. The stand-in reads a

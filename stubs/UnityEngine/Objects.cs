@@ -50,8 +50,7 @@ namespace UnityEngine
 
         internal virtual void Cloned() { }
 
-        public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object =>
-            Engine.Live<Component>().Where(c => includeInactive || c.gameObject.activeInHierarchy).OfType<T>().ToArray();
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.Live<T>().ToArray();
     }
 
     public sealed class GameObject : Object
@@ -68,7 +67,8 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeInHierarchy => transform.parent is null || transform.parent.gameObject.activeInHierarchy;
+        // Nothing here sets an object inactive.
+        public bool activeInHierarchy => true;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -114,14 +114,13 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
         {
             result.Clear();
-            Collect(transform, includeInactive, result);
+            Collect(transform, result);
         }
 
-        static void Collect<T>(Transform t, bool includeInactive, List<T> result)
+        static void Collect<T>(Transform t, List<T> result)
         {
-            if (!includeInactive && !t.gameObject.activeInHierarchy) return;
             result.AddRange(t.gameObject.components.OfType<T>());
-            foreach (var child in t.children) Collect(child, includeInactive, result);
+            foreach (var child in t.children) Collect(child, result);
         }
 
         internal override void Gone()
