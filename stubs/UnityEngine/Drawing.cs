@@ -72,9 +72,11 @@ namespace UnityEngine
 
         // Whether the renderer is on a layer this camera draws, with a point between its near and
         // far planes.
-        public bool Sees(Renderer r) =>
+        public bool Sees(Renderer r) => Sees(r, r.WorldPoints());
+
+        bool Sees(Renderer r, Vector3[] points) =>
             (cullingMask & (1 << r.gameObject.layer)) != 0
-            && r.WorldPoints().Any(p => Vector3.Dot(transform.forward, p - transform.position) is float z && z >= nearClipPlane && z <= farClipPlane);
+            && points.Any(p => Vector3.Dot(transform.forward, p - transform.position) is float z && z >= nearClipPlane && z <= farClipPlane);
 
         // One drawing: the pre-cull callbacks, the scene's renderers this camera sees, the meshes
         // given to it, its command buffers, then the post-render callbacks.
@@ -84,8 +86,8 @@ namespace UnityEngine
             onPreCull?.Invoke(this);
             DrawnWith = worldToCameraMatrix;
             foreach (var r in Engine.Live<Renderer>())
-                if (r.enabled && !r.forceRenderingOff && r.gameObject.activeInHierarchy && Sees(r))
-                    Drawn.Add(new Drawn { Original = r, Material = r.sharedMaterial, Shadows = r.shadowCastingMode, Receive = r.receiveShadows, Points = r.WorldPoints() });
+                if (r.enabled && !r.forceRenderingOff && r.gameObject.activeInHierarchy && r.WorldPoints() is var points && Sees(r, points))
+                    Drawn.Add(new Drawn { Original = r, Material = r.sharedMaterial, Shadows = r.shadowCastingMode, Receive = r.receiveShadows, Points = points });
             Drawn.AddRange(Graphics.queued.Where(q => q.Item1 == this).Select(q => q.Item2));
             Graphics.queued.RemoveAll(q => q.Item1 == this);
             foreach (var list in buffers.Values) foreach (var b in list) Drawn.AddRange(b.draws);
