@@ -70,11 +70,11 @@ namespace AnimeLook
         internal static Slider Bands, Tones, PaintStrength, Patch, Colour;
 
         // The slider's value, or the one given while there is no slider.
-        internal static float Of(Slider slider, float installed)
+        internal static float Of(Slider slider, float fallback)
         {
             // Relies on the slider converting to a float. The fallback equals that slider's own
             // default in Setup.
-            return slider == null ? installed : slider;
+            return slider == null ? fallback : slider;
         }
 
         // Switches the rows that follow between the detailed and the plain ones; does nothing if

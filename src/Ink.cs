@@ -79,7 +79,7 @@ namespace AnimeLook
             // Set first, so that a failed load is not tried again each frame: one attempt per game
             // session.
             tried = true;
-            bool opengl = SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.OpenGLCore;
+            bool opengl = SystemInfo.graphicsDeviceType == GraphicsDeviceType.OpenGLCore;
             string wanted = KSPUtil.ApplicationRootPath + "GameData/AnimeLook/PluginData/"
                      + (opengl ? "anime.bundle" : "anime-windows.bundle");
             try
