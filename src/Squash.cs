@@ -282,7 +282,7 @@ namespace AnimeLook
             }
             // partOf keeps parts of old vessels. It is rebuilt once past 4096 plus 1024 per group,
             // which is 7168 with three groups.
-            if (partOf.Count > 4096 + 4 * Mathf.Max(1, all.Count) * 256)
+            if (partOf.Count > 4096 + 1024 * Mathf.Max(1, all.Count))
             {
                 partOf.Clear();
                 foreach (var g in all) for (int i = 0; i < g.Vessel.parts.Count; i++) if (g.Vessel.parts[i] != null) partOf[g.Vessel.parts[i]] = g;
@@ -423,8 +423,8 @@ namespace AnimeLook
         private void Before(Camera cam)
         {
             if (strength <= 0f) return;
-            Group pc;
-            if (crew.Count > 0 && crewBy.TryGetValue(cam, out pc)) { BeforePortrait(pc, cam); return; }
+            Group portrait;
+            if (crew.Count > 0 && crewBy.TryGetValue(cam, out portrait)) { BeforePortrait(portrait, cam); return; }
             if (!Flight(cam))
             {
                 if (Names.Is(cam, "FXCamera") || Names.Is(cam, "FXDepthCamera")) try { BeforeGlow(cam); }
@@ -635,11 +635,11 @@ namespace AnimeLook
                 // 0.2 with len 0.5 gives 0.6.
                 full = 1f - (1f - full) * Mathf.Min(len, 1f);
             }
-            float reach = Mathf.Clamp(Anime.Of(Anime.Shrink, 0.6f), 0.2f, 0.99f);
-            // When the nearest opaque surface (Near, from the last Draw) reaches past (1 - reach)
-            // of the way to the eye, depth is held up. With reach 0.6, Dist 10 and Near 8, full
+            float shrink = Mathf.Clamp(Anime.Of(Anime.Shrink, 0.6f), 0.2f, 0.99f);
+            // When the nearest opaque surface (Near, from the last Draw) reaches past (1 - shrink)
+            // of the way to the eye, depth is held up. With shrink 0.6, Dist 10 and Near 8, full
             // becomes at least (8 - 4) / (0.6 · 8) ≈ 0.83.
-            if (g.Near > (1f - reach) * g.Dist) full = Mathf.Max(full, (g.Near - (1f - reach) * g.Dist) / (reach * g.Near));
+            if (g.Near > (1f - shrink) * g.Dist) full = Mathf.Max(full, (g.Near - (1f - shrink) * g.Dist) / (shrink * g.Near));
             if (lead != null) full = Mathf.Max(full, lead.Depth);
             else if (g.Aglow > 0f)
             {
@@ -719,10 +719,10 @@ namespace AnimeLook
                 // adds back (1 - p.S) / p.S of it along the old axis; with p.S at 0.2 that is 4
                 // times. This undoes the baked flattening exactly, so a copy left from an earlier
                 // frame still lands in the right place.
-                Vector3 lift = ds > 0f ? v.MultiplyVector(p.U) * ds : Vector3.zero, S = p.C;
-                float xx = v.m00 + lift.x * S.x, xy = v.m01 + lift.x * S.y, xz = v.m02 + lift.x * S.z,
-                      yx = v.m10 + lift.y * S.x, yy = v.m11 + lift.y * S.y, yz = v.m12 + lift.y * S.z,
-                      zx = v.m20 + lift.z * S.x, zy = v.m21 + lift.z * S.y, zz = v.m22 + lift.z * S.z;
+                Vector3 lift = ds > 0f ? v.MultiplyVector(p.U) * ds : Vector3.zero;
+                float xx = v.m00 + lift.x * p.C.x, xy = v.m01 + lift.x * p.C.y, xz = v.m02 + lift.x * p.C.z,
+                      yx = v.m10 + lift.y * p.C.x, yy = v.m11 + lift.y * p.C.y, yz = v.m12 + lift.y * p.C.z,
+                      zx = v.m20 + lift.z * p.C.x, zy = v.m21 + lift.z * p.C.y, zz = v.m22 + lift.z * p.C.z;
                 float cx = c.x * xx + c.y * yx + c.z * zx, cy = c.x * xy + c.y * yy + c.z * zy, cz = c.x * xz + c.y * yz + c.z * zz;
                 float depthw = Vector3.Dot(c, w - pivot);
                 var move = new Matrix4x4();
@@ -738,8 +738,8 @@ namespace AnimeLook
                 if (materials.Count > 0 && materials[0] != null && materials[0].renderQueue <= 2500)
                 {
                     float through = depthw + p.Radius; if (through > near) near = through;
-                    float r2 = (w - pivot).magnitude + p.Radius; if (r2 > radius) radius = r2;
-                    float d2 = Vector3.Dot(w - pivot, up); if (d2 < below) below = d2;
+                    float reaches = (w - pivot).magnitude + p.Radius; if (reaches > radius) radius = reaches;
+                    float height = Vector3.Dot(w - pivot, up); if (height < below) below = height;
                 }
                 MaterialPropertyBlock properties = null;
                 if (r.HasPropertyBlock())
@@ -806,15 +806,15 @@ namespace AnimeLook
             else if (TestParticles != 2)
             {
                 var c = g.Axis; var pivot = g.Pivot; float a = 1f - g.Depth;
-                float note = Mathf.Max(g.Radius, 0.5f);
+                float limit = Mathf.Max(g.Radius, 0.5f);
                 var low = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue); var high = -low;
                 for (int i = 0; i < n; i++)
                 {
                     var pt = world ? pose[i] : space.MultiplyPoint3x4(pose[i]);
                     float along = c.x * (pt.x - pivot.x) + c.y * (pt.y - pivot.y) + c.z * (pt.z - pivot.z);
-                    // Points move at most a·note along the axis. With radius 5 and a at 0.8, a
+                    // Points move at most a·limit along the axis. With radius 5 and a at 0.8, a
                     // point 50 m behind moves 4 m, the same as one 5 m behind.
-                    float move = a * (along > note ? note : along < -note ? -note : along);
+                    float move = a * (along > limit ? limit : along < -limit ? -limit : along);
                     pt.x -= c.x * move; pt.y -= c.y * move; pt.z -= c.z * move;
                     pose[i] = pt;
                     if (pt.x < low.x) low.x = pt.x; if (pt.y < low.y) low.y = pt.y; if (pt.z < low.z) low.z = pt.z;
