@@ -159,7 +159,7 @@ namespace AnimeLook
             for (int i = 0; i < all.Count; i++) all[i].Stale = true;
         }
 
-        private static void Let(Piece p)
+        private static void DropCopy(Piece p)
         {
             if (p.Copy != null) Destroy(p.Copy);
             p.Copy = null;
@@ -167,7 +167,7 @@ namespace AnimeLook
 
         private static void Drop(Group g)
         {
-            foreach (var p in g.Pieces) Let(p);
+            foreach (var p in g.Pieces) DropCopy(p);
             g.Pieces.Clear();
             g.By.Clear();
             if (g.Animators != null) for (int i = 0; i < g.Animators.Count; i++) if (g.Animators[i] != null) g.Animators[i].cullingMode = g.AnimatorsWere[i];
@@ -340,7 +340,7 @@ namespace AnimeLook
             {
                 var p = g.Pieces[i];
                 if (p.Renderer == null || !fresh.Contains(p.Renderer))
-                { Let(p); if (p.Renderer != null) g.By.Remove(p.Renderer); g.Pieces.RemoveAt(i--); }
+                { DropCopy(p); if (p.Renderer != null) g.By.Remove(p.Renderer); g.Pieces.RemoveAt(i--); }
             }
             if (g.By.Count != g.Pieces.Count)
             {
